@@ -14,7 +14,7 @@ using CommonUtilities.Misc;
 using System.Diagnostics;
 using System.Configuration;
 using System.Globalization;
-using VelleTix.Dravilia.Modbus;
+using Synolio.Dravilia.Modbus;
 
 #endregion Using
 
@@ -241,9 +241,13 @@ public sealed class ModbusServer : IDisposable
 		//Set running flag to false and interrupt thread (if exists)
 		_running = false;
 		// Interrupt wakes Run from its infinite sleep so Join can return; the Join waits at most 2
-		// s before the slave is torn down anyway.
-		_thread.Interrupt();
-		_thread.Join(2000);
+		// s before the slave is torn down anyway. Run's own call skips both, as a thread cannot
+		// join itself.
+		if (_thread != Thread.CurrentThread)
+		{
+			_thread.Interrupt();
+			_thread.Join(2000);
+		}
 
 		StopSlave();
 	}
@@ -286,8 +290,8 @@ public sealed class ModbusServer : IDisposable
 		catch (Exception ex)
 		{
 			CommonUtilities.Misc.Diagnostics.WriteEventToWindowsLog(string.Format("Stopping Modbus Slave at Run(). {0} - Exception: {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
-			// A failure in Run also calls Stop, which interrupts and joins the current thread.
-			// Join on itself is bounded by the 2 s timeout.
+			// A failure in Run, or the interrupt from Stop, also calls Stop, which then only tears
+			// the slave down.
 			Stop();
 		}
 	}
@@ -319,6 +323,9 @@ public sealed class ModbusServer : IDisposable
 
 				//Assign the datastore watched by the slave
 				_modbusSlave.DataStore = _data;
+
+				//Hand on the instruction registers that a master writes
+				_modbusSlave.RegistersWritten += ModbusSlave_RegistersWritten;
 
 				//Start Listening new requests at slave
 				_modbusSlave.Listen();
@@ -525,6 +532,24 @@ public sealed class ModbusServer : IDisposable
 					catch { } //End Diagnostics Try
 				}
 			}
+		}
+	}
+	/// <summary>
+	/// Sends each instruction register that a master writes to DRAVILIA as its notification.
+	/// </summary>
+	private void ModbusSlave_RegistersWritten(object sender, RegistersWrittenEventArgs e)
+	{
+		for (int i = 0; i < e.Values.Length; i++)
+		{
+			int address = e.StartAddress + i;
+			if (address == _pathNumberAddress)
+				DraviliaClient.Instance.SendDraviliaNotification(SYNOLIO_DraviliaNotification.RequestPathChange, e.Values[i]);
+			else if (address == _heatStatusAddress)
+				DraviliaClient.Instance.SendDraviliaNotification(SYNOLIO_DraviliaNotification.HeatStatusChange, e.Values[i]);
+			else if (address == _maxMesAddress)
+				DraviliaClient.Instance.SendDraviliaNotification(SYNOLIO_DraviliaNotification.MaxMeasurementTime, e.Values[i]);
+			else if (address == _permisiveInstructionToRackAddress)
+				DraviliaClient.Instance.SendDraviliaNotification(SYNOLIO_DraviliaNotification.PermisiveInstructionToRack, e.Values[i]);
 		}
 	}
 	#endregion Registers

@@ -7,6 +7,7 @@ namespace Dravilia.Network
     {
         InitialMessage,
         ACK,
+        OK,
         NACK = 255,
     }
 
@@ -27,13 +28,23 @@ namespace Dravilia.Network
         UserInterface8,
         SYNOLIODraviliaModbus,
         OpAppServer,
+        SYNOLIO_DRAVILIA_MODBUS = SYNOLIODraviliaModbus,
+        // The eight user-interface ids under the names that the CommUserInterfaceId setting picks.
+        PORTATOR_102 = UserInterface1,
+        PORTATOR_102_SCALES = UserInterface2,
+        PORTATOR_102_REVOLVER = UserInterface3,
+        PORTATOR_102_SCALES_REVOLVER = UserInterface4,
+        PORTATOR_102_TURNTABLE = UserInterface5,
+        PORTATOR_102_SCALES_TURNTABLE = UserInterface6,
+        PORTATOR_102_PURGE = UserInterface7,
+        PORTATOR_102_PURGE_TURNTABLE = UserInterface8,
         CommLayer = 32,
         UnassignedUIID = 0XFF,
 
     }
 
     /// <summary>
-    /// Response types start at 16, keeping them apart from the request types 0 to 3.
+    /// Response types start at 16, keeping them apart from the request types 0 to 6.
     /// </summary>
     public enum CommandTypes
     {
@@ -41,7 +52,18 @@ namespace Dravilia.Network
         Set,
         Event,
         Control,
+        NOTIFY,
+        SET_ATTR,
+        Measurement,
         GetResponse = 16,
         SetResponse,
+    }
+
+    /// <summary>
+    /// Command fields of the Measurement command type that ask the analyzer to act.
+    /// </summary>
+    public enum Functions
+    {
+        DraviliaContinueMeasuring,
     }
 }

@@ -79,7 +79,7 @@ namespace Synolio.Dravilia.Modbus
 
             // Once the link is up, an initial continue-measuring message is sent to start the
             // measurement flow.
-            Messenger.SendMessage(new Message(Replies.ACK, Id, CommandTypes.Measurement, (byte)Functions.DraviliaContinueMeasuring));
+            Messenger.SendMessage(new Message(Replies.ACK, Id, CommandTypes.Measurement, (byte)Functions.DraviliaContinueMeasuring, null));
         }
 
         public bool SendMessage(Message message)

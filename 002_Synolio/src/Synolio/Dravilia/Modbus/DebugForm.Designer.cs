@@ -1,4 +1,4 @@
-namespace VelleTix.Dravilia.Modbus
+namespace Synolio.Dravilia.Modbus
 {
 	partial class DebugForm
 	{

@@ -13,7 +13,7 @@ using System.IO;
 
 #endregion Using
 
-namespace VelleTix.Dravilia.Modbus
+namespace Synolio.Dravilia.Modbus
 {
 	/// <summary>
 	/// Debug window, it's use is to graphically test modbus server, simulating an asynchronously receiving client.
