@@ -57,10 +57,6 @@ namespace Synolio.Dravilia.Modbus
                     client.Connect(System.Net.IPAddress.Parse(ConfigurationManager.AppSettings.Get("CommLayerAddress")),
                         Convert.ToInt32(ConfigurationManager.AppSettings.Get("CommLayerPort")));
                     Connected = true;
-                    if (OnSuccessfulConnection != null)
-                    {
-                        OnSuccessfulConnection(this, new EventArgs());
-                    }
 
                     DEBUG_OnMessageSent?.Invoke(this, new EventArgsDebug { Message = "Connected to BOSS CommLayer", EventType = EventArgsDebugType.DraviliaConnect });
                 }
@@ -80,6 +76,13 @@ namespace Synolio.Dravilia.Modbus
             // Once the link is up, an initial continue-measuring message is sent to start the
             // measurement flow.
             Messenger.SendMessage(new Message(Replies.ACK, Id, CommandTypes.Measurement, (byte)Functions.DraviliaContinueMeasuring, null));
+
+            // Raised once the new link's messenger is in place, so what the handlers resend goes
+            // out on it.
+            if (OnSuccessfulConnection != null)
+            {
+                OnSuccessfulConnection(this, new EventArgs());
+            }
         }
 
         public bool SendMessage(Message message)
