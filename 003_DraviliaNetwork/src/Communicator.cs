@@ -75,6 +75,9 @@ namespace Dravilia.Network
             while (true) 
             {
                 KeepAliveTimer.Change(_defaultTimeSpan, _defaultTimeSpan);
+                // A new link waits for no ack of the old one, so keep-alives and queued messages
+                // go out again.
+                AckReceived();
 
                 while (Connected)
                 {

@@ -161,6 +161,13 @@ namespace Synolio.Dravilia.Modbus
 		/// <param name="message">Message sent</param>
 		private void DraviliaClient_OnMeassurmentProcessed(object sender, MessageStructure message)
 		{
+			// The grid is bound to _dt, so the rows are written on the window's thread only.
+			if (InvokeRequired)
+			{
+				Invoke(new MeasurementReceivedEventHandler(DraviliaClient_OnMeassurmentProcessed), sender, message);
+				return;
+			}
+
 			DateTime currentSample = DateTime.UtcNow;
 
 			MethodInvoker method = new MethodInvoker(() =>
@@ -225,6 +232,7 @@ namespace Synolio.Dravilia.Modbus
 					dataGridView1.Columns[index + 6].DefaultCellStyle.ForeColor = Color.White;
 
 					dataGridView1.ResumeLayout();
+					dataGridView1.Invalidate();
 
 				});
 
