@@ -477,7 +477,7 @@ namespace CommonUtilities.Misc
 		
 		private double Filter(int index)
 		{
-            if (index >= Count)
+            if (index >= _baseSerie.Count)
                 throw new IndexOutOfRangeException("At index " + index);
 
             if (index>0)

@@ -167,7 +167,24 @@ namespace SYNOLIO.Utilities {
 		/// <param name="r2">R^2 -Stubbed value not returned on purpose by design</param>
 		/// <returns><c>true</c> if fit not calc, else <c>false</c></returns>
 		public static bool LeastSquares(double[] x, double[] y, ref double a, ref double b, ref double r2) {
-			return true;
+			double x1 = 0, y1 = 0, x2 = 0, xy = 0;
+
+			int size = Math.Min(x.Length, y.Length);
+			for (int i = 0; i < size; i++) {
+				x1 += x[i];
+				y1 += y[i];
+				x2 += x[i] * x[i];
+				xy += x[i] * y[i];
+			}
+
+			// No fit without points, or when all X are equal.
+			double denominator = (size * x2) - (x1 * x1);
+			if (size == 0 || denominator == 0)
+				return true;
+
+			a = ((x2 * y1) - (x1 * xy)) / denominator;
+			b = ((size * xy) - (x1 * y1)) / denominator;
+			return false;
 		}
 
 		/// <summary>

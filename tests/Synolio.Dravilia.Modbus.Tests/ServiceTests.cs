@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+public class ServiceTests
+{
+    /// <summary>
+    /// Map positions, which are also the protocol addresses.
+    /// </summary>
+    private const int InternalWatchdog = 62;
+    private const int LastMapRegister = 103;
+
+    [Fact]
+    public void StartedService_ServesTheMapRegistersAndCountsTheInternalWatchdog()
+    {
+        using (new RunningService())
+        {
+            Assert.Equal(LastMapRegister + 1, ModbusMaster.Read(0, LastMapRegister + 1).Length);
+
+            var first = ModbusMaster.Read(InternalWatchdog, 1)[0];
+            Thread.Sleep(2500);
+            var second = ModbusMaster.Read(InternalWatchdog, 1)[0];
+            Assert.InRange(second - first, 2, 3);
+        }
+    }
+
+    [Fact]
+    public void StoppedService_ClosesTheServerAndStartsAgain()
+    {
+        using (new RunningService())
+        {
+        }
+        Assert.False(ModbusServer.Instance.IsRunning);
+        Assert.Throws<System.Net.Sockets.SocketException>(() =>
+            new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(System.Configuration.ConfigurationManager.AppSettings["ModbusPort"])));
+
+        using (new RunningService())
+        {
+            Assert.True(ModbusServer.Instance.IsRunning);
+            ModbusMaster.Write(20, 321);
+            Assert.Equal(321, ModbusMaster.Read(20, 1)[0]);
+        }
+    }
+
+    [Fact]
+    public void RegistersAndWrites_UseTheStoreSlotOfEachProtocolAddress()
+    {
+        using (new RunningService())
+        {
+            // Message items 0 and 1 go to map positions 5 and 70.
+            ModbusServer.Instance.WriteModbusRegistries(new ushort[] { 11, 22 }, new Dictionary<int, int> { { 0, 5 }, { 1, 70 } });
+            var registers = ModbusServer.Instance.Registers;
+            Assert.Equal(LastMapRegister + 1, registers.Length);
+            Assert.Equal(11, registers[5]);
+            Assert.Equal(22, registers[70]);
+            Assert.Equal(new ushort[] { 0, 11, 0 }, ModbusMaster.Read(4, 3));
+
+            ModbusMaster.Write(30, 7, 8);
+            Assert.Equal(7, ModbusServer.Instance.Registers[30]);
+            Assert.Equal(8, ModbusServer.Instance.Registers[31]);
+            Assert.Equal(new byte[] { 6, 0, 32, 1, 2 }, ModbusMaster.Request(6, 0, 32, 1, 2));
+            Assert.Equal(258, ModbusServer.Instance.Registers[32]);
+        }
+    }
+
+    [Fact]
+    public void ModbusServer_AnswersUnknownFunctionsAndAddressesOutOfRangeWithExceptions()
+    {
+        using (new RunningService())
+        {
+            Assert.Equal(new byte[] { 0x84, 1 }, ModbusMaster.Request(4, 0, 0, 0, 1));
+            Assert.Equal(new byte[] { 0x83, 2 }, ModbusMaster.Request(3, 0xFF, 0xFF, 0, 2));
+            Assert.Equal(new byte[] { 0x90, 2 }, ModbusMaster.Request(16, 0xFF, 0xFF, 0, 2, 4, 0, 1, 0, 2));
+            Assert.Equal(new byte[] { 0x83, 3 }, ModbusMaster.Request(3, 0, 0, 0, 126));
+        }
+    }
+}
