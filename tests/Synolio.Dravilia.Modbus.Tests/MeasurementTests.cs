@@ -35,6 +35,9 @@ public class MeasurementTests
         {
             Assert.Equal(CommandTypes.Measurement, service.FirstMessage.CommandType);
             Assert.Equal((byte)Functions.DraviliaContinueMeasuring, service.FirstMessage.CommandField);
+            service.Peer.SendMeasurement(3, Items());
+            // The new server's watchdog register reads 0 until the first measurement's count.
+            Wait.Until(() => ModbusMaster.Read(MessageWatchdog, 1)[0] != 0);
             var watchdog = ModbusMaster.Read(MessageWatchdog, 1)[0];
 
             service.Peer.SendMeasurement(4, Items(

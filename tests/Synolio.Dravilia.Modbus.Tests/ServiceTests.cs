@@ -17,6 +17,8 @@ public class ServiceTests
         {
             Assert.Equal(LastMapRegister + 1, ModbusMaster.Read(0, LastMapRegister + 1).Length);
 
+            // A new server's registers read 0 until the counter's first write.
+            Wait.Until(() => ModbusMaster.Read(InternalWatchdog, 1)[0] != 0);
             var first = ModbusMaster.Read(InternalWatchdog, 1)[0];
             Thread.Sleep(2500);
             var second = ModbusMaster.Read(InternalWatchdog, 1)[0];
