@@ -106,6 +106,8 @@ internal sealed class CommLayerPeer : IDisposable
     private TcpClient _client;
     private Messenger _messenger;
 
+    public bool AnswerKeepAlives = true;
+
     public CommLayerPeer()
     {
         _listener = new TcpListener(IPAddress.Loopback, int.Parse(ConfigurationManager.AppSettings["CommLayerPort"]));
@@ -114,12 +116,18 @@ internal sealed class CommLayerPeer : IDisposable
     }
 
     /// <summary>
-    /// Takes the client's next connection and returns its first message.
+    /// Takes the client's next connection and returns its first message; whileWaiting runs
+    /// meanwhile, as a window's messages must be handled while its client connects.
     /// </summary>
-    public Message Accept()
+    public Message Accept(Action whileWaiting = null)
     {
         var accepting = _listener.AcceptTcpClientAsync();
-        Assert.True(accepting.Wait(10000), "the client did not connect");
+        Wait.Until(() =>
+        {
+            if (whileWaiting != null)
+                whileWaiting();
+            return accepting.IsCompleted;
+        }, 15000);
         if (_client != null)
             _client.Close();
         _client = accepting.Result;
@@ -139,7 +147,7 @@ internal sealed class CommLayerPeer : IDisposable
             var message = _messenger.ReadMsg();
             if (message == null)
                 Thread.Sleep(10);
-            else if (message.CommandType == CommandTypes.Event && message.CommandField == (byte)CommandFields.Events.KeepAlive)
+            else if (AnswerKeepAlives && message.CommandType == CommandTypes.Event && message.CommandField == (byte)CommandFields.Events.KeepAlive)
                 _messenger.SendNACK(message);
             else if (!(message.Reply == Replies.ACK && message.CommandType == CommandTypes.Measurement && message.CommandField == 1) && match(message))
                 return message;

@@ -130,6 +130,21 @@ public class MeasurementTests
     }
 
     [Fact]
+    public void UnansweredKeepAlive_MakesTheClientReconnectAndKeepTheNewLinkAlive()
+    {
+        Func<Message, bool> keepAlive = m => m.Reply == Replies.InitialMessage && m.CommandType == CommandTypes.Event
+            && m.CommandField == (byte)CommandFields.Events.KeepAlive;
+        using (var service = new RunningService())
+        {
+            service.Peer.AnswerKeepAlives = false;
+            Assert.NotNull(service.Peer.Next(keepAlive, 11000));
+
+            Assert.Equal(CommandTypes.Measurement, service.Peer.Accept().CommandType);
+            Assert.NotNull(service.Peer.Next(keepAlive, 11000));
+        }
+    }
+
+    [Fact]
     public void ReadMsg_SplitsFramesAndRefusesBadLengths()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
