@@ -35,7 +35,11 @@ internal static class ModbusMaster
     /// </summary>
     public static byte[] Request(params byte[] pdu)
     {
-        var port = int.Parse(ConfigurationManager.AppSettings["ModbusPort"]);
+        return Request(int.Parse(ConfigurationManager.AppSettings["ModbusPort"]), pdu);
+    }
+
+    public static byte[] Request(int port, byte[] pdu)
+    {
         using (var client = new TcpClient())
         {
             Wait.Until(() =>
@@ -60,7 +64,12 @@ internal static class ModbusMaster
 
     public static ushort[] Read(int address, int count)
     {
-        var reply = Request(3, (byte)(address >> 8), (byte)address, 0, (byte)count);
+        return Read(int.Parse(ConfigurationManager.AppSettings["ModbusPort"]), address, count);
+    }
+
+    public static ushort[] Read(int port, int address, int count)
+    {
+        var reply = Request(port, new byte[] { 3, (byte)(address >> 8), (byte)address, 0, (byte)count });
         Assert.Equal(3, reply[0]);
         var values = new ushort[count];
         for (var i = 0; i < count; i++)

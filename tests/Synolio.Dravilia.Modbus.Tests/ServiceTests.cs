@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -11,18 +15,40 @@ public class ServiceTests
     private const int LastMapRegister = 103;
 
     [Fact]
-    public void StartedService_ServesTheMapRegistersAndCountsTheInternalWatchdog()
+    public void ServiceUnderItsHost_ServesTheMapCountsAndStopsCleanlyOnSigterm()
     {
-        using (new RunningService())
+        var folder = AppDomain.CurrentDomain.BaseDirectory;
+        var port = int.Parse(ConfigurationManager.OpenExeConfiguration(Path.Combine(folder, "Synolio.Dravilia.Modbus.exe"))
+            .AppSettings.Settings["ModbusPort"].Value);
+        File.Delete(Path.Combine(folder, "Synolio.Dravilia.Modbus.log"));
+        var start = new ProcessStartInfo("mono-service", "--no-daemon -l:service-test.lock Synolio.Dravilia.Modbus.exe")
         {
-            Assert.Equal(LastMapRegister + 1, ModbusMaster.Read(0, LastMapRegister + 1).Length);
-
-            // A new server's registers read 0 until the counter's first write.
-            Wait.Until(() => ModbusMaster.Read(InternalWatchdog, 1)[0] != 0);
-            var first = ModbusMaster.Read(InternalWatchdog, 1)[0];
-            Thread.Sleep(2500);
-            var second = ModbusMaster.Read(InternalWatchdog, 1)[0];
-            Assert.InRange(second - first, 2, 3);
+            WorkingDirectory = folder,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using (var service = Process.Start(start))
+        {
+            var output = service.StandardOutput.ReadToEndAsync();
+            var errors = service.StandardError.ReadToEndAsync();
+            try
+            {
+                Assert.Equal(LastMapRegister + 1, ModbusMaster.Read(port, 0, LastMapRegister + 1).Length);
+                // The registers read 0 until the counter's first write.
+                Wait.Until(() => ModbusMaster.Read(port, InternalWatchdog, 1)[0] != 0);
+                var first = ModbusMaster.Read(port, InternalWatchdog, 1)[0];
+                Thread.Sleep(2500);
+                Assert.InRange(ModbusMaster.Read(port, InternalWatchdog, 1)[0] - first, 2, 3);
+                Assert.Contains("Service Started", File.ReadAllText(Path.Combine(folder, "Synolio.Dravilia.Modbus.log")));
+            }
+            finally
+            {
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(10000));
+            }
+            Assert.DoesNotContain("FATAL", output.Result + errors.Result);
+            Assert.Equal(0, service.ExitCode);
         }
     }
 
