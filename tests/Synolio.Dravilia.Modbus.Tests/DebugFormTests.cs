@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -51,6 +53,9 @@ public class DebugFormTests : IDisposable
     [Fact]
     public void StartAndAMeasurement_FillTheFirstSampleColumns()
     {
+        var grid = Find<DataGridView>("dataGridView1");
+        var writers = new List<int>();
+        ((DataView)grid.DataSource).ListChanged += (sender, e) => writers.Add(Thread.CurrentThread.ManagedThreadId);
         using (var peer = new CommLayerPeer())
         {
             Find<Button>("btnStart").PerformClick();
@@ -60,7 +65,6 @@ public class DebugFormTests : IDisposable
                 peer.Accept(Application.DoEvents);
                 peer.SendMeasurement(2, 1.5f, 0.5f, 40000f);
 
-                var grid = Find<DataGridView>("dataGridView1");
                 var tempF = grid.Rows[(int)MessageStructure.Items.TempF];
                 PumpUntil(() => tempF.Cells["Dravilia_Sample1"].Value is float);
                 Assert.Equal("TempF", tempF.Cells["Name"].Value);
@@ -69,6 +73,8 @@ public class DebugFormTests : IDisposable
                 Assert.Equal(5000f, grid.Rows[(int)MessageStructure.Items.TimestampFracDay].Cells["Modbus_Sample1"].Value);
                 Assert.Equal(DBNull.Value, tempF.Cells["Dravilia_Sample2"].Value);
                 Assert.EndsWith(" ms", Find<Label>("lblTimeStamp").Text);
+                // The grid is only changed from the window's own thread.
+                Assert.All(writers, writer => Assert.Equal(Thread.CurrentThread.ManagedThreadId, writer));
             }
             finally
             {

@@ -21,6 +21,8 @@ public class ServiceTests
         var port = int.Parse(ConfigurationManager.OpenExeConfiguration(Path.Combine(folder, "Synolio.Dravilia.Modbus.exe"))
             .AppSettings.Settings["ModbusPort"].Value);
         File.Delete(Path.Combine(folder, "Synolio.Dravilia.Modbus.log"));
+        // A host that did not stop leaves its lock file, and a new one would not start.
+        File.Delete(Path.Combine(folder, "service-test.lock"));
         var start = new ProcessStartInfo("mono-service", "--no-daemon -l:service-test.lock Synolio.Dravilia.Modbus.exe")
         {
             WorkingDirectory = folder,
