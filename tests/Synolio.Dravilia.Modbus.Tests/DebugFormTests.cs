@@ -116,20 +116,20 @@ public class DebugFormTests : IDisposable
         Action report = () => DraviliaClient.Instance.SendDraviliaNotification(SYNOLIO_DraviliaNotification.PermisiveInstructionToRack, 150);
 
         report();
-        Assert.Equal(0, messages.Items.Count);
+        Assert.Empty(messages.Items);
 
         tracked.SetItemChecked(tracked.Items.IndexOf(EventArgsDebugType.MessageToDravilia_Permissive_StopReading), true);
         checkedChanged();
         report();
-        Assert.Equal(1, messages.Items.Count);
+        Assert.Single(messages.Items);
         Assert.Contains("INVALID VALUE", (string)messages.Items[0]);
 
         tracked.SetItemChecked(tracked.Items.IndexOf(EventArgsDebugType.MessageToDravilia_Permissive_StopReading), false);
         checkedChanged();
         report();
-        Assert.Equal(1, messages.Items.Count);
+        Assert.Single(messages.Items);
 
         Find<Button>("btnClearMsgs").PerformClick();
-        Assert.Equal(0, messages.Items.Count);
+        Assert.Empty(messages.Items);
     }
 }

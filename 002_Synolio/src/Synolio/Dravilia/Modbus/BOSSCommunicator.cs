@@ -151,7 +151,7 @@ namespace Synolio.Dravilia.Modbus
                                         // and left out.
                                         if (dataLength > i + 1)
                                         {
-                                            // Index 62 maps to item 63, ProcessFlagRegister, which
+                                            // Index 62 maps to item 63, Dravilia_PathNumberLoopback, which
                                             // arrives as a 32-bit integer rather than a float, so
                                             // it is read as an int and then widened to float.
                                             if (i == 62)
