@@ -534,6 +534,7 @@ public sealed class ModbusServer : IDisposable
 			}
 		}
 	}
+
 	/// <summary>
 	/// Sends each instruction register that a master writes to DRAVILIA as its notification.
 	/// </summary>

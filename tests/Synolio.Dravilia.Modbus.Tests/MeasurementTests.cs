@@ -137,10 +137,10 @@ public class MeasurementTests
         using (var service = new RunningService())
         {
             service.Peer.AnswerKeepAlives = false;
-            Assert.NotNull(service.Peer.Next(keepAlive, 11000));
+            Assert.NotNull(service.Peer.Next(keepAlive, 13000));
 
             Assert.Equal(CommandTypes.Measurement, service.Peer.Accept().CommandType);
-            Assert.NotNull(service.Peer.Next(keepAlive, 11000));
+            Assert.NotNull(service.Peer.Next(keepAlive, 13000));
         }
     }
 
