@@ -312,7 +312,9 @@ public sealed class ModbusServer : IDisposable
 			{
 				// A missing or non-numeric setting leaves ModbusPort at its previous value, 502 at
 				// first.
-				Int32.TryParse(ConfigurationManager.AppSettings.Get("ModbusPort"), out ModbusPort);
+				int port;
+				if (Int32.TryParse(ConfigurationManager.AppSettings.Get("ModbusPort"), out port))
+					ModbusPort = port;
 
 				//Start TCP listener at IPAddress.Any
 				_tcpListener = new TcpListener(IPAddress.Any, ModbusPort);
@@ -476,15 +478,15 @@ public sealed class ModbusServer : IDisposable
 				{
 					try
 					{
-						// Value element x-1 goes to store slot x, so value[0] lands in register 1.
-						// Elements beyond the store's size throw, the rest of the array is
-						// dropped, and the failure is logged.
+						// Value element x-1 goes to store slot _firstAddress+x-1, the slot that the
+						// getter reads it from. Elements beyond the store's size throw, the rest of
+						// the array is dropped, and the failure is logged.
 						for (int x = 1; x <= value.Length; x++)
 						{
 							switch (value[x - 1])
 							{
 								default:
-									_data.HoldingRegisters[x] = value[x - 1];
+									_data.HoldingRegisters[_firstAddress + x - 1] = value[x - 1];
 									break;
 							}
 						}
@@ -576,10 +578,9 @@ public sealed class ModbusServer : IDisposable
 
 			//Get first address
 			string firstAddr = navigator.SelectSingleNode(expr).GetAttribute("startAddress", string.Empty);
-			// Map addresses carry a leading '4' to mark holding registers and it is stripped
-			// before parsing. TrimStart removes every leading '4', so for example "40012" becomes
-			// 12 and "44001" becomes 1.
-			_firstAddress = UInt16.Parse(firstAddr.TrimStart('4'), CultureInfo.InvariantCulture);
+			// Map addresses carry a leading '4' to mark holding registers and only that one is
+			// stripped before parsing, so for example "40012" becomes 12 and "44001" becomes 4001.
+			_firstAddress = UInt16.Parse((firstAddr.StartsWith("4") ? firstAddr.Substring(1) : firstAddr), CultureInfo.InvariantCulture);
 
 			//Set expression
 			expr = "object[string-length(@startAddress)>0]"
@@ -589,7 +590,7 @@ public sealed class ModbusServer : IDisposable
 			//Get last address and move to last register if array
 			XPathNavigator last = navigator.SelectSingleNode(expr);
 			string lastAddr = last.GetAttribute("startAddress", string.Empty);
-			_lastAddress = UInt16.Parse(lastAddr.TrimStart('4'), CultureInfo.InvariantCulture);
+			_lastAddress = UInt16.Parse((lastAddr.StartsWith("4") ? lastAddr.Substring(1) : lastAddr), CultureInfo.InvariantCulture);
 			// The last address is moved past the last object by the number of its child nodes. For
 			// example, a start of 90 with 4 children gives 94, so the range from first to last is
 			// half-open.
@@ -680,7 +681,10 @@ public sealed class ModbusServer : IDisposable
 		{
 			if (disposing)
 			{
-				// Release managed resources
+				// Release managed resources, ending the server thread first
+				if (_thread != null)
+					Stop();
+
 				if (_modbusSlave != null)
 				{
 					_modbusSlave.Dispose();

@@ -121,8 +121,11 @@ namespace Dravilia.Network
                                     }
                                     else if (OutgoingQueue.Count > 0)
                                     {
-                                        //Sending
-                                        Messenger.SendMessage(OutgoingQueue.Dequeue());
+                                        //Sending; Enqueue may add from another thread meanwhile
+                                        Message next;
+                                        lock (OutgoingQueue)
+                                            next = OutgoingQueue.Dequeue();
+                                        Messenger.SendMessage(next);
                                         //Await ack or nack
                                         ExpectAck();
                                     }
@@ -190,7 +193,8 @@ namespace Dravilia.Network
 
         public void Enqueue(Message message)
         {
-            OutgoingQueue.Enqueue(message);
+            lock (OutgoingQueue)
+                OutgoingQueue.Enqueue(message);
         }
     }
 }

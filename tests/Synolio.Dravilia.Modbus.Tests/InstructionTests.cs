@@ -122,11 +122,11 @@ public class InstructionTests
             Assert.NotNull(service.Peer.Next(Is(CommandTypes.NOTIFY, 15)));
 
             var items = new float[MessageStructure.NumberOfItems - 1];
-            items[(int)MessageStructure.Items.AlCh5_AD_Offset - 1] = 6f;
+            items[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback - 1] = 6f;
             service.Peer.SendMeasurement(1, items);
             Assert.Null(service.Peer.Next(Is(CommandTypes.NOTIFY, 15), 700));
 
-            items[(int)MessageStructure.Items.AlCh5_AD_Offset - 1] = 2f;
+            items[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback - 1] = 2f;
             service.Peer.SendMeasurement(1, items);
             Assert.Equal(BitConverter.GetBytes(6), service.Peer.Next(Is(CommandTypes.NOTIFY, 15)).Data);
         }

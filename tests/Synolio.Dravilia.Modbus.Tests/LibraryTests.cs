@@ -36,6 +36,13 @@ public class LibraryTests
         Assert.Equal(new double[] { 8, 9, 10, 100, 101, 102, 103, 104 }, serie.ToArray());
         serie.Capacity = 3;
         Assert.Equal(new double[] { 102, 103, 104 }, serie.ToArray());
+
+        serie = new Serie("batches", 10);
+        serie.Add(1);
+        serie.Add(new double[] { 2, 3, 4, 5, 6, 7, 8, 9, 10 });
+        serie.Add(11);
+        serie.Add(new double[] { 12, 13, 14, 15, 16 });
+        Assert.Equal(new double[] { 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 }, serie.ToArray());
     }
 
     [Fact]
@@ -47,8 +54,13 @@ public class LibraryTests
 
         var filtered = new SignalFilterSerie("filtered", baseSerie, 0.25);
         Assert.Equal(new[] { 10, 12.5 }, filtered.ToArray());
+        var added = new List<double>();
+        filtered.ItemAdded += (sender, e) => added.Add(e.Value);
+        var chained = new SignalFilterSerie("chained", filtered, 0.5);
         baseSerie.Add(30);
         Assert.Equal(new[] { 10, 12.5, 16.875 }, filtered.ToArray());
+        Assert.Equal(new[] { 16.875 }, added);
+        Assert.Equal(new[] { 10, 11.25, 14.0625 }, chained.ToArray());
 
         Assert.Equal(1.0, new SignalFilterSerie("copy", baseSerie, 1.5).FilterAlpha);
         Assert.Equal(1 - Math.Exp(-2 * Math.PI / 10), new SignalFilterSerie("f", baseSerie, 1, 10).FilterAlpha, 12);
@@ -118,16 +130,19 @@ public class LibraryTests
         + "<field type='s' div='0'>Temp</field>"
         + "<field type='s' div='x'>Flow</field>"
         + "<field type='m'><bit>Alarm</bit><bit>Ready</bit></field>"
-        + "</object></DraviliaModbusMap>";
+        + "</object><object startAddress='40010'><field type='s' units='F'>Level</field></object></DraviliaModbusMap>";
 
     [Fact]
     public void PackageDefinition_ReadsVariablesPositionsAndDivisors()
     {
         var package = new PackageDefinition(Package);
 
-        Assert.Equal(new[] { "Temp", "Temp1", "Flow", "Alarm", "Ready" }, package.VariablesName);
-        Assert.Equal(4, package.FieldsCount);
-        Assert.Equal(new[] { 100, 200, 300, 401, 402 }, package.VariablesName.Select(package.GetPosition));
+        Assert.Equal(new[] { "Temp", "Temp1", "Flow", "Alarm", "Ready", "Level" }, package.VariablesName);
+        Assert.Equal(5, new PackageDefinition(package).FieldsCount);
+        Assert.Equal(new[] { 100, 200, 300, 401, 402, 500 }, package.VariablesName.Select(package.GetPosition));
+        Assert.Equal(new[] { 100, 200, 300, 401, 402, 500 }, package.VariablesInfo.Select(v => v.Position));
+        Assert.Equal("0", package["Temp1"].Div);
+        Assert.Equal("F", package["Level"].Units);
         Assert.Equal(new[] { 0.5, 1, 1, 1 }, new[] { "Temp", "Temp1", "Flow", "Alarm" }.Select(package.GetDivisor));
         Assert.Equal(-1, package.GetPosition("Pressure"));
         Assert.Equal("C", package["Temp"].Units);
@@ -196,7 +211,7 @@ public class LibraryTests
         Assert.Equal(new[] { 12, 4, 7, 1, 7.0 }, new[] { AggregateMathFunctions.Sum(serie), AggregateMathFunctions.Average(serie), AggregateMathFunctions.Max(serie), AggregateMathFunctions.Min(serie), AggregateMathFunctions.Last(serie) });
         Assert.True(double.IsNaN(AggregateMathFunctions.Average(new double[0])));
         Assert.Equal(50, AggregateMathFunctions.LastBeforeReset(new double[] { 10, 50, 5 }, 0.5));
-        Assert.Equal(-1, AggregateMathFunctions.LastBeforeReset(new double[] { 1, 2, 3 }, 0.5));
+        Assert.Equal(3, AggregateMathFunctions.LastBeforeReset(new double[] { 1, 2, 3 }, 0.5));
         Assert.Equal(1 - Math.Exp(-2 * Math.PI * 0.1), FiltersMathFunctions.CalculateAlpha(1, 10), 12);
         Assert.Equal(double.PositiveInfinity, FiltersMathFunctions.CalculateAlpha(0, 10));
     }

@@ -115,18 +115,25 @@ public class MeasurementTests
     }
 
     [Fact]
-    public void HeatStatusFeedback_RoundsAndClampsTheAlCh5Item()
+    public void HeatStatusFeedback_RoundsAndClampsTheHeatStatusLoopbackItem()
     {
         var message = new MessageStructure();
         var values = new float[MessageStructure.NumberOfItems];
         message.SetValues(values);
 
-        values[(int)MessageStructure.Items.AlCh5_AD_Offset] = 3.6f;
+        values[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback] = 3.6f;
+        values[(int)MessageStructure.Items.AlCh5_AD_Offset] = 9f;
         Assert.Equal(4, message.HeatStatusFeedback);
-        values[(int)MessageStructure.Items.AlCh5_AD_Offset] = -2.5f;
+        values[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback] = -2.5f;
         Assert.Equal(unchecked((ushort)-3), message.HeatStatusFeedback);
-        values[(int)MessageStructure.Items.AlCh5_AD_Offset] = 1e9f;
+        values[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback] = 1e9f;
         Assert.Equal(32767, message.HeatStatusFeedback);
+
+        // A shorter set that follows leaves the rest at zero and the earlier array as it was.
+        message.SetValues(new float[] { 1, 2 });
+        Assert.Equal(new float[] { 1, 2, 0 }, message.Values.Take(3));
+        Assert.Equal(0, message.Values[(int)MessageStructure.Items.Dravilia_HeatStatusLoopback]);
+        Assert.Equal(0, values[0]);
     }
 
     [Fact]

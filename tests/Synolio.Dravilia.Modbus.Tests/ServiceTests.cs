@@ -73,6 +73,37 @@ public class ServiceTests
     }
 
     [Fact]
+    public void MissingPortSetting_LeavesTheServerOnItsPreviousPort()
+    {
+        var config = Path.GetTempFileName();
+        File.WriteAllText(config, "<configuration><appSettings /></configuration>");
+        var domain = AppDomain.CreateDomain("no-port", null, new AppDomainSetup
+        {
+            ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+            ConfigurationFile = config,
+        });
+        try
+        {
+            domain.DoCallBack(StartOnPreviousPort);
+            Assert.Equal(LastMapRegister + 1, ModbusMaster.Read(PreviousPort, 0, LastMapRegister + 1).Length);
+        }
+        finally
+        {
+            domain.DoCallBack(() => ModbusServer.Instance.Stop());
+            AppDomain.Unload(domain);
+            File.Delete(config);
+        }
+    }
+
+    private const int PreviousPort = 15022;
+
+    private static void StartOnPreviousPort()
+    {
+        ModbusServer.Instance.ModbusPort = PreviousPort;
+        ModbusServer.Instance.Start();
+    }
+
+    [Fact]
     public void RegistersAndWrites_UseTheStoreSlotOfEachProtocolAddress()
     {
         using (new RunningService())

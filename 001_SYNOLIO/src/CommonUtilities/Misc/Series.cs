@@ -268,18 +268,21 @@ namespace CommonUtilities.Misc
                 }
                 else if (!(_items.Count < _capacity))
                 {
-                    //if not enough space, delete 20% of series capacity
+                    //if not enough space, delete 20% of series capacity, or the overflow when the
+                    //batch is larger
                     int n = Convert.ToInt32(_capacity * 0.2);
                     n = n == 0 ? 1 : n;
+                    n = Math.Max(n, _items.Count + items.Count - _capacity);
                     _items.RemoveRange(0, n);
                     _items.AddRange(items);
                 }
                 else if (!(_items.Count + items.Count < _capacity))
                 {
-                    // Removes the overflow plus 20% of capacity. Example: capacity 10, 6 held, 5
-                    // added: 1 + 2 = 3 removed, leaving 3 + 5 = 8.
+                    // Removes the overflow plus 20% of capacity, at most all held items. Example:
+                    // capacity 10, 6 held, 5 added: 1 + 2 = 3 removed, leaving 3 + 5 = 8.
                     int n = Convert.ToInt32(_items.Count + items.Count - _capacity);
                     n += Convert.ToInt32(_capacity * 0.2);
+                    n = Math.Min(n, _items.Count);
                     _items.RemoveRange(0, n);
                     _items.AddRange(items);
                 }
@@ -473,6 +476,9 @@ namespace CommonUtilities.Misc
 			_innerSerie.Clear();
 			for(int n=0; n < _baseSerie.Count; n++)
 				_innerSerie.Add(Filter(n));
+
+			if (ItemsListChanged != null)
+				ItemsListChanged(this, new SerieEventArgs(-1, double.NaN));
 		}
 		
 		private double Filter(int index)
@@ -513,7 +519,11 @@ namespace CommonUtilities.Misc
 
 		private void _baseSerie_ItemAdded(object sender, SerieEventArgs e)
 		{
-			_innerSerie.Add(Filter(e.Index));
+			double value = Filter(e.Index);
+			_innerSerie.Add(value);
+
+			if (ItemAdded != null)
+				ItemAdded(this, new SerieEventArgs(e.Index, value));
 		}
 
 		#region ISerie Members
@@ -849,14 +859,16 @@ namespace CommonUtilities.Misc
             // try to locate in the series collection the series to check for the filter condition
             foreach (FilterCondition cond in conditions)
             {
-                // Stopping at the first unknown name keeps series already collected for this
-                // condition. A condition is left out entirely only when its first name is unknown.
+                // A condition with any unknown name is left out entirely.
                 foreach (string variableName in cond.Variables)
                 {
                     // if the variable is not contains, 
                     // don't process this filter condition
                     if (!this.Contains(variableName))
+                    {
+                        conditionsCollection.Remove(cond);
                         break;
+                    }
 
                     // Create a List to count existing series for the condition
                     if (!conditionsCollection.ContainsKey(cond))

@@ -67,7 +67,8 @@ namespace SYNOLIO.Utilities {
 		}
                 /// <summary>
                 /// Walks backwards from the end and returns the value just before the latest drop
-                /// of at least umbralPct of that value; e.g. 10, 50, 5 with 0.5 returns 50.
+                /// of at least umbralPct of that value; e.g. 10, 50, 5 with 0.5 returns 50. With no
+                /// such drop, the last value.
                 /// </summary>
                 public static double LastBeforeReset(double[] serie, double
                                         umbralPct)
@@ -78,14 +79,13 @@ namespace SYNOLIO.Utilities {
                     return retVal;
                   int index = serie.Length;
                   double lastval = serie[--index];
-                  // When no drop qualifies, the last difference computed is returned, or NaN for a
-                  // single element.
+                  retVal = lastval;
                   for(index--; index >= 0;index--)
                   {
                     double val = serie[index];
-                    retVal = val - lastval;
+                    double drop = val - lastval;
                     // Requires a positive drop, so rises toward the end are skipped.
-                    if(retVal > 0  && (retVal>= val*umbralPct))
+                    if(drop > 0  && (drop>= val*umbralPct))
                     {
                       retVal = val;
                       break;

@@ -418,7 +418,8 @@ namespace Synolio.Dravilia.Modbus
         private void BossComm_OnSuccessfulConnection(object sender, EventArgs e)
         {
             // Resend all the notifications available in the dictionary if we had a successful connection.
-            foreach (SYNOLIO_DraviliaNotification notifications in _lastSuccessfulValues.Keys)
+            // The keys are copied, as a Modbus write may store a value meanwhile.
+            foreach (SYNOLIO_DraviliaNotification notifications in new List<SYNOLIO_DraviliaNotification>(_lastSuccessfulValues.Keys))
             {
                 Message message = null;
                 byte[] responseBody;

@@ -91,10 +91,10 @@ namespace Synolio.Dravilia.Modbus
             get
             {
                 float _value= float.MinValue;
-                // Heat status is taken from the AlCh5_AD_Offset slot; when that slot is absent the
-                // float.MinValue default clamps to the Int16 minimum.
-                if (_values != null && _values.Length > (int)Items.AlCh5_AD_Offset)
-                    _value = _values[(int)Items.AlCh5_AD_Offset];
+                // Heat status is taken from the Dravilia_HeatStatusLoopback slot; when that slot is
+                // absent the float.MinValue default clamps to the Int16 minimum.
+                if (_values != null && _values.Length > (int)Items.Dravilia_HeatStatusLoopback)
+                    _value = _values[(int)Items.Dravilia_HeatStatusLoopback];
 
                 // Utilizar SHOrt, el max FLOAT puede generar un error, dejar el mas alto
                 if (_value > Int16.MaxValue)
@@ -116,8 +116,8 @@ namespace Synolio.Dravilia.Modbus
 
         /// <summary>
         /// A full-length array is kept by reference, not copied, so later changes by the caller
-        /// show through Values; a shorter array fills the leading slots and leaves the rest as they
-        /// were.
+        /// show through Values; a shorter array fills the leading slots of a new array and leaves
+        /// the rest at zero.
         /// </summary>
         public bool SetValues(float[] values)
         {
@@ -128,6 +128,7 @@ namespace Synolio.Dravilia.Modbus
             }
             else if (values.Length < NumberOfItems)
             {
+                this._values = new float[NumberOfItems];
                 Array.Copy(values, this._values, values.Length);
                 return true;
             }

@@ -61,12 +61,13 @@ namespace Synolio.Dravilia.Modbus
         }
 
         /// <summary>
-        /// The copy does not carry over _fieldsCount or the variable cache.
+        /// The copy does not carry over the variable cache.
         /// </summary>
         public PackageDefinition(PackageDefinition obj)
         {
             this._xml = obj._xml;
             _fieldsQuery = obj.FieldsQuery;
+            _fieldsCount = obj._fieldsCount;
             this._namePosition = new Dictionary<string, int>(obj._namePosition);
             this._positionDiv = new Dictionary<int, double>(obj._positionDiv);
         }
@@ -118,9 +119,12 @@ namespace Synolio.Dravilia.Modbus
 
             var xPathDocument = new XPathDocument(new StringReader(this.XmlDefinition));
             var xpathNavigator = xPathDocument.CreateNavigator();
-            // The lookup only searches logged objects, whatever fields query was used in Load; a
-            // name not found there is cached as a default entry with position -1.
-            var fieldQuery = String.Format("//object[@logged='y']/field[text()='{0}']", name);
+            // The field is found at the position that Load gave the name in its fields query, or
+            // in every object field when Load fell back to them, so suffixed names find their own
+            // field; an unknown name is cached as a default entry with position -1.
+            var position = this.GetPosition(name);
+            var fieldsQuery = xpathNavigator.Select(_fieldsQuery).Count > 0 ? _fieldsQuery : "//object/field";
+            var fieldQuery = String.Format("({0})[{1}][@type='s']", fieldsQuery, position / 100);
 
             // Check <fields> tag
             var fieldExists = xpathNavigator.SelectSingleNode(fieldQuery);
@@ -133,7 +137,7 @@ namespace Synolio.Dravilia.Modbus
                 variable.Log = ("y" == fieldExists.GetAttribute("log", string.Empty).ToLower());
                 variable.Div = fieldExists.GetAttribute("div", string.Empty);
                 variable.Display = "y" == fieldExists.GetAttribute("display", string.Empty).ToLower();
-                variable.Position = this.GetPosition(name);
+                variable.Position = position;
 
                 // Results are cached by name, and _cachedVariables is not cleared by Dispose or
                 // set by the copy and deserialization constructors.
@@ -141,7 +145,7 @@ namespace Synolio.Dravilia.Modbus
                 return variable;
             }
 
-            fieldQuery = String.Format("//object[@logged='y']/field/bit[text()='{0}']", name);
+            fieldQuery = String.Format("({0})[{1}]/*[{2}]", fieldsQuery, position / 100, position % 100);
             fieldExists = xpathNavigator.SelectSingleNode(fieldQuery);
 
             if (fieldExists != null)
@@ -150,7 +154,7 @@ namespace Synolio.Dravilia.Modbus
                 variable.Units = fieldExists.GetAttribute("units", string.Empty);
                 variable.Log = ("y" == fieldExists.GetAttribute("log", string.Empty).ToLower());
                 variable.Display = "y" == fieldExists.GetAttribute("display", string.Empty).ToLower();
-                variable.Position = this.GetPosition(name);
+                variable.Position = position;
 
                 _cachedVariables.Add(variable.Name, variable);
                 return variable;
@@ -339,8 +343,7 @@ namespace Synolio.Dravilia.Modbus
         #region Overrides
 
         /// <summary>
-        /// Equality depends only on the XML text, while GetHashCode is per instance, so equal
-        /// definitions can hash differently.
+        /// Equality and the hash code depend only on the XML text.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -352,7 +355,7 @@ namespace Synolio.Dravilia.Modbus
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this._xml == null ? 0 : this._xml.GetHashCode();
         }
 
         public override string ToString()

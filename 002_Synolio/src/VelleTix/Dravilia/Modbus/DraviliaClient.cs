@@ -172,8 +172,10 @@ namespace VelleTix.Dravilia.Modbus
                     });
                     Console.WriteLine("{0} : {1}", e.Message, e.StackTrace);
                     Diagnostics.WriteEventToWindowsLog("Unhandled Exception on netmq message at DraviliaClient.RunNetMQThread(): " + e.StackTrace, EventLogEntryType.Error);
-                    // The pause keeps a failing socket from flooding the event log.
-                    Thread.Sleep(3 * 1000); // sleeps 3 seconds (not milliseconds as 3000 may imply) waiting the socket is recovered.
+                    // The pause keeps a failing socket from flooding the event log; Stop's interrupt
+                    // ends it, and the loop then sees the running flag cleared.
+                    try { Thread.Sleep(3 * 1000); } // sleeps 3 seconds (not milliseconds as 3000 may imply) waiting the socket is recovered.
+                    catch (ThreadInterruptedException) { }
                 }
             }
         }

@@ -100,16 +100,16 @@ namespace VelleTix.Dravilia.Modbus
         /// </summary>
         public ushort HeatStatusFeedback
         {
-            // Index 29 is read as the heat status, so with the enum as listed it maps to
-            // AlCh5_AD_Offset.
+            // Index 62 is read as the heat status, Dravilia_HeatStatusLoopback in the enum as
+            // listed.
             get
             {
                 // MinValue is the fallback when too few values exist, so the result clamps to the
                 // Int16 minimum.
                 float tgt = float.MinValue;
-                if (_values != null && _values.Length > 29)
+                if (_values != null && _values.Length > 62)
                 {
-                    tgt = _values[29];
+                    tgt = _values[62];
                 }
 
                 if (tgt > (float)Int16.MaxValue)
@@ -147,8 +147,9 @@ namespace VelleTix.Dravilia.Modbus
             }
             else if (values.Length < NumberOfItems)
             {
-                // A shorter array fills only the leading items; the rest stay at zero. A longer
-                // array is rejected and returns false.
+                // A shorter array fills only the leading items of a new array; the rest stay at
+                // zero. A longer array is rejected and returns false.
+                _values = new float[NumberOfItems];
                 Array.Copy(values, _values, values.Length);
                 return true;
             }

@@ -36,9 +36,6 @@ namespace VelleTix.Dravilia.Modbus
         /// object is deserialized.
         /// </summary>
         private string _xml;
-        /// <summary>
-        /// The field count is not copied by the clone constructor, so a clone reports zero.
-        /// </summary>
         [NonSerialized]
         private int _fieldsCount;
         private string _fieldsQuery;
@@ -94,6 +91,7 @@ namespace VelleTix.Dravilia.Modbus
         {
             this._xml = obj._xml;
             this._fieldsQuery = obj.FieldsQuery;
+            this._fieldsCount = obj._fieldsCount;
             // Copies are made so that changes to either object do not alter the other's lookups.
             this._namePosition = new Dictionary<string, int>(obj._namePosition);
             this._positionDiv = new Dictionary<int, double>(obj._positionDiv);
@@ -188,9 +186,11 @@ namespace VelleTix.Dravilia.Modbus
             XPathDocument xmlDoc = new XPathDocument(strReader);
             XPathNavigator nav = xmlDoc.CreateNavigator();
 
-            // This query only matches fields under objects with logged='y', whichever query Load
-            // used, so other fields come back with only their position.
-            string query = string.Format("//object[@logged='y']/field[text()={0}]", ToXPathLiteral(name));
+            // The field is looked up at the position Load gave the name, in the fields Load read
+            // (every object field when its query found none), so renamed names find their field.
+            int position = GetPosition(name);
+            string fieldsQuery = nav.Select(_fieldsQuery).Count > 0 ? _fieldsQuery : "//object/field";
+            string query = string.Format("({0})[{1}][@type='s']", fieldsQuery, position / 100);
 
             XPathNavigator fieldNav = nav.SelectSingleNode(query);
             // Position defaults to -1, which callers use as the marker for a name that was not
@@ -204,15 +204,13 @@ namespace VelleTix.Dravilia.Modbus
                 ret.Log = ("y" == fieldNav.GetAttribute("log", string.Empty).ToLower());
                 ret.Div = fieldNav.GetAttribute("div", string.Empty);
                 ret.Display = ("y" == fieldNav.GetAttribute("display", string.Empty).ToLower());
-                // Names renamed with a number suffix by Load will not match the text in the XML,
-                // so their info is not filled in.
-                ret.Position = GetPosition(name);
+                ret.Position = position;
                 _cachedVariables.Add(ret.Name, ret);
                 return ret;
             }
 
             // let's try with bit field names
-            query = string.Format("//object[@logged='y']/field/bit[text()={0}]", ToXPathLiteral(name));
+            query = string.Format("({0})[{1}]/*[{2}]", fieldsQuery, position / 100, position % 100);
 
             fieldNav = nav.SelectSingleNode(query);
 
@@ -223,7 +221,7 @@ namespace VelleTix.Dravilia.Modbus
                 ret.Units = fieldNav.GetAttribute("units", string.Empty);
                 ret.Log = ("y" == fieldNav.GetAttribute("log", string.Empty).ToLower());
                 ret.Display = ("y" == fieldNav.GetAttribute("display", string.Empty).ToLower());
-                ret.Position = GetPosition(name);
+                ret.Position = position;
                 _cachedVariables.Add(ret.Name, ret);
                 return ret;
             }
@@ -445,14 +443,12 @@ namespace VelleTix.Dravilia.Modbus
         }
 
         /// <summary>
-        /// Overriden GetHashCode, return base as default.
+        /// Overriden GetHashCode, from the Xml that Equals compares.
         /// </summary>
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // The hash code comes from object identity, so two Equal definitions usually hash
-            // differently in hashed collections.
-            return base.GetHashCode();
+            return this._xml == null ? 0 : this._xml.GetHashCode();
         }
 
         /// <summary>
