@@ -231,22 +231,6 @@ namespace VelleTix.Dravilia.Modbus
         }
 
         /// <summary>
-        /// Builds an XPath string literal for the given value, quoting it safely.
-        /// </summary>
-        private static string ToXPathLiteral(string value)
-        {
-            // A value containing both quote kinds is split into pieces joined with concat; for
-            // O'Ka"y the result is concat('O',"'",'Ka"y').
-            if (value == null)
-                return "''";
-            if (value.IndexOf('\'') < 0)
-                return "'" + value + "'";
-            if (value.IndexOf('"') < 0)
-                return "\"" + value + "\"";
-            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
-        }
-
-        /// <summary>
         /// Gets the appropiate internal byte position of a variable
         /// </summary>
         /// <param name="name">Variable name</param>
