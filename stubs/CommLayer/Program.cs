@@ -123,7 +123,7 @@ internal static class Program
                 }
                 try
                 {
-                    _messenger.SendMessage(Replies.ACK, CommandTypes.Measurement, 1, data.ToArray());
+                    _messenger.SendMessage(Replies.ACK, CommandTypes.Measurement, (byte)CommandFields.Events.Measurement, data.ToArray());
                     Console.WriteLine("sent measurement: path {0}, {1} items", numbers[0], numbers.Length - 1);
                 }
                 catch (IOException)

@@ -114,7 +114,7 @@ namespace Synolio.Dravilia.Modbus
                         // The acknowledgement goes back before parsing, so a packet that later
                         // fails to parse is still acknowledged.
                         Messenger.SendACK(message);
-                        if ((message.CommandType == CommandTypes.Measurement) && (message.CommandField == 1))
+                        if ((message.CommandType == CommandTypes.Measurement) && (message.CommandField == (byte)CommandFields.Events.Measurement))
                         {
                             var data = message.Data;
 
@@ -182,7 +182,7 @@ namespace Synolio.Dravilia.Modbus
                             //Feedbacks to Modbus.
                             DraviliaClient.Instance.ResendDraviliaNotification(SYNOLIO_DraviliaNotification.HeatStatusChange, mes.HeatStatusFeedback);
 
-                            DraviliaClient.Instance.LastPathNumber = Convert.ToInt32(path);
+                            DraviliaClient.Instance.LastPathNumber = path;
 
                             if (OnMeasurementReceived != null)
                                 OnMeasurementReceived(this, mes);

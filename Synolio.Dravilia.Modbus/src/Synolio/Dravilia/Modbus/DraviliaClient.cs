@@ -241,7 +241,7 @@ namespace Synolio.Dravilia.Modbus
 
                 if (notification == SYNOLIO_DraviliaNotification.HeatStatusChange)
                 {
-                    message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, 15,
+                    message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, (byte)CommandFields.Events.HeatStatusUpdate,
                                           BitConverter.GetBytes(Convert.ToInt32(_lastSuccessfulValues[SYNOLIO_DraviliaNotification.HeatStatusChange])));
                 }
 
@@ -279,7 +279,7 @@ namespace Synolio.Dravilia.Modbus
                                 responseBody[i] = 0;
                             }
 
-                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, 1, responseBody);
+                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, (byte)CommandFields.GetSet.PathSequence, responseBody);
                             debugEvent = new EventArgsDebug();
                             debugEvent.EventType = EventArgsDebugType.MessageToDravilia_PathChange;
                             debugEvent.Message = string.Format("Sending Message to Dravilia for changing path to {0}", value);
@@ -287,7 +287,7 @@ namespace Synolio.Dravilia.Modbus
                         break;
 
                     case SYNOLIO_DraviliaNotification.HeatStatusChange:
-                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, 15,
+                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, (byte)CommandFields.Events.HeatStatusUpdate,
                                               BitConverter.GetBytes(Convert.ToInt32(value)));
                         debugEvent = new EventArgsDebug();
                         debugEvent.EventType = EventArgsDebugType.MessageToDravilia_HeatStatusChange;
@@ -306,7 +306,7 @@ namespace Synolio.Dravilia.Modbus
                             BitConverter.GetBytes(_lastPathNumber).CopyTo(timeAndPath, 0);
                             BitConverter.GetBytes(time).CopyTo(timeAndPath, 4);
 
-                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, 5, timeAndPath);
+                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, (byte)CommandFields.GetSet.MaxPathTime, timeAndPath);
                             debugEvent = new EventArgsDebug();
                             debugEvent.EventType = EventArgsDebugType.MessageToDravilia_MaxMessurementTime;
                             debugEvent.Message = string.Format("Sending Message to Dravilia for changing the MaxMeasurementTime to {0}", value);
@@ -349,7 +349,7 @@ namespace Synolio.Dravilia.Modbus
                                         debugEvent.Message = string.Format("Sending Message to Dravilia to Start Reading from both. Value: {0}", value);
                                     }
 
-                                    message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, 1, responseBody);
+                                    message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, (byte)CommandFields.GetSet.PathSequence, responseBody);
                                 }
                                 break;
 
@@ -419,34 +419,34 @@ namespace Synolio.Dravilia.Modbus
         {
             // Resend all the notifications available in the dictionary if we had a successful connection.
             // The keys are copied, as a Modbus write may store a value meanwhile.
-            foreach (SYNOLIO_DraviliaNotification notifications in new List<SYNOLIO_DraviliaNotification>(_lastSuccessfulValues.Keys))
+            foreach (SYNOLIO_DraviliaNotification notification in new List<SYNOLIO_DraviliaNotification>(_lastSuccessfulValues.Keys))
             {
                 Message message = null;
                 byte[] responseBody;
 
-                switch (notifications)
+                switch (notification)
                 {
                     case SYNOLIO_DraviliaNotification.RequestPathChange:
                         {
                             responseBody = new byte[50];
-                            responseBody[0] = Convert.ToByte(_lastSuccessfulValues[notifications]);
+                            responseBody[0] = Convert.ToByte(_lastSuccessfulValues[notification]);
                             for (int i = 1; i < responseBody.Length; i++)
                             {
                                 responseBody[i] = 0;
                             }
 
-                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, 1, responseBody);
+                            message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, (byte)CommandFields.GetSet.PathSequence, responseBody);
                         }
                         break;
 
                     case SYNOLIO_DraviliaNotification.HeatStatusChange:
 
-                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, 15, BitConverter.GetBytes(Convert.ToInt32(_lastSuccessfulValues[notifications])));
+                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.NOTIFY, (byte)CommandFields.Events.HeatStatusUpdate, BitConverter.GetBytes(Convert.ToInt32(_lastSuccessfulValues[notification])));
                         break;
 
                     case SYNOLIO_DraviliaNotification.MaxMeasurementTime:
                         {
-                            double time = Convert.ToDouble(_lastSuccessfulValues[notifications]) / 1000.0;
+                            double time = Convert.ToDouble(_lastSuccessfulValues[notification]) / 1000.0;
 
                             byte[] timeAndPath = new byte[12];
                             // Uses the current path number, not the one used when the time was
@@ -457,7 +457,7 @@ namespace Synolio.Dravilia.Modbus
                             message = new Message(Replies.OK,
                                                           IDs.SYNOLIO_DRAVILIA_MODBUS,
                                                           CommandTypes.SET_ATTR,
-                                                          5,
+                                                          (byte)CommandFields.GetSet.MaxPathTime,
                                                           timeAndPath);
                         }
                         break;
@@ -466,7 +466,7 @@ namespace Synolio.Dravilia.Modbus
 
                         // Guards against stored values outside 100, 200 and 300; the normal send
                         // path never stores such values.
-                        if (_lastSuccessfulValues[notifications] != 100 && _lastSuccessfulValues[notifications] != 200 && _lastSuccessfulValues[notifications] != 300)
+                        if (_lastSuccessfulValues[notification] != 100 && _lastSuccessfulValues[notification] != 200 && _lastSuccessfulValues[notification] != 300)
                         {
                             message = null;
                             break;
@@ -479,17 +479,17 @@ namespace Synolio.Dravilia.Modbus
                             responseBody[i] = 0;
                         }
 
-                        if (_lastSuccessfulValues[notifications] >= 200)
+                        if (_lastSuccessfulValues[notification] >= 200)
                         {
                             responseBody[0] = 1;
                         }
 
-                        if (_lastSuccessfulValues[notifications] >= 300)
+                        if (_lastSuccessfulValues[notification] >= 300)
                         {
                             responseBody[1] = 2;
                         }
 
-                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, 1, responseBody);
+                        message = new Message(Replies.OK, IDs.SYNOLIO_DRAVILIA_MODBUS, CommandTypes.SET_ATTR, (byte)CommandFields.GetSet.PathSequence, responseBody);
 
                         break;
                 }
