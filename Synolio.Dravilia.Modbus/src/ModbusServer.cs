@@ -306,7 +306,7 @@ public sealed class ModbusServer : IDisposable
 
 		// Retries every 500 ms until the listener starts. It exits only on success, or when
 		// _running becomes false through Stop.
-		while (_running == true)
+		while (_running)
 		{
 			try
 			{
@@ -483,12 +483,7 @@ public sealed class ModbusServer : IDisposable
 						// the array is dropped, and the failure is logged.
 						for (int x = 1; x <= value.Length; x++)
 						{
-							switch (value[x - 1])
-							{
-								default:
-									_data.HoldingRegisters[_firstAddress + x - 1] = value[x - 1];
-									break;
-							}
+							_data.HoldingRegisters[_firstAddress + x - 1] = value[x - 1];
 						}
 					}
 					catch (Exception ex)
@@ -601,11 +596,11 @@ public sealed class ModbusServer : IDisposable
 			// Each field's index is its position in document order across all objects, not the
 			// field's own address attribute. Reordering fields in the map moves every special
 			// address below.
-			XPathNodeIterator Nodes = navigator.Select(expr);
+			XPathNodeIterator nodes = navigator.Select(expr);
 			ushort index = 0;
-			while (Nodes.MoveNext())
+			while (nodes.MoveNext())
 			{
-				string modbusField = Nodes.Current.Value.Trim().ToLower();
+				string modbusField = nodes.Current.Value.Trim().ToLower();
 
 				if (modbusField == "synolio_heatstatus")
 				{
@@ -659,7 +654,6 @@ public sealed class ModbusServer : IDisposable
 
 	private volatile DataStore _data = null;
 	private PackageDefinition[] _packDefinition = null;
-	private char[] param = new char[1] { '4' };
 	public int ModbusPort = 502;
 	public readonly string MapFile = AppDomain.CurrentDomain.BaseDirectory + "/DraviliaModbusMap.xml";
 
