@@ -3,5 +3,5 @@ namespace Synolio.Dravilia.Modbus
     /// <summary>
     /// Handler for a processed measurement; the second argument is the full message structure.
     /// </summary>
-    public delegate void MeasurementReceivedEventHandler(object sender, MessageStructure newPath);   
+    public delegate void MeasurementReceivedEventHandler(object sender, MessageStructure message);   
 }

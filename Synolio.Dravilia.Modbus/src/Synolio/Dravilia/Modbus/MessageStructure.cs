@@ -90,19 +90,19 @@ namespace Synolio.Dravilia.Modbus
         {
             get
             {
-                float _value= float.MinValue;
+                float value = float.MinValue;
                 // Heat status is taken from the Dravilia_HeatStatusLoopback slot; when that slot is
                 // absent the float.MinValue default clamps to the Int16 minimum.
                 if (_values != null && _values.Length > (int)Items.Dravilia_HeatStatusLoopback)
-                    _value = _values[(int)Items.Dravilia_HeatStatusLoopback];
+                    value = _values[(int)Items.Dravilia_HeatStatusLoopback];
 
                 // Utilizar SHOrt, el max FLOAT puede generar un error, dejar el mas alto
-                if (_value > Int16.MaxValue)
+                if (value > Int16.MaxValue)
                     return (UInt16)Int16.MaxValue;
-                else if (_value < Int16.MinValue)
+                else if (value < Int16.MinValue)
                     return unchecked((UInt16)Int16.MinValue);
                 else
-                    return (UInt16)((Int16)(_value + 0.5f * Math.Sign((float.IsNaN(_value) ? 1f : _value))));
+                    return (UInt16)((Int16)(value + 0.5f * Math.Sign((float.IsNaN(value) ? 1f : value))));
             }
         }
 
@@ -112,7 +112,6 @@ namespace Synolio.Dravilia.Modbus
         }
 
         private float[] _values;
-        private float _heatStatus;
 
         /// <summary>
         /// A full-length array is kept by reference, not copied, so later changes by the caller
@@ -182,8 +181,7 @@ namespace Synolio.Dravilia.Modbus
                 }
                 else if (scaledValue < Int16.MinValue)
                 {
-                    var temp = Int16.MinValue;
-                    values.Add((UInt16)temp);
+                    values.Add(unchecked((UInt16)Int16.MinValue));
                 }
                 else
                 {

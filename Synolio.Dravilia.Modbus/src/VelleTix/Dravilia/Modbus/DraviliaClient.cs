@@ -30,7 +30,7 @@ namespace VelleTix.Dravilia.Modbus
     /// <summary>
     /// Receives the decoded measurement after its registers have been written.
     /// </summary>
-    public delegate void MeasurementReceivedEventHandler(object sender, MessageStructure newPath);
+    public delegate void MeasurementReceivedEventHandler(object sender, MessageStructure message);
 
     public class DraviliaClient
     {

@@ -14,7 +14,6 @@ namespace VelleTix.Dravilia.Modbus
         /// </summary>
         public static readonly int NumberOfItems = Enum.GetValues(typeof(Items)).Length;
         private float[] _values;
-        private float _heatStatus;
 
         public enum Items
         {
@@ -100,23 +99,22 @@ namespace VelleTix.Dravilia.Modbus
         /// </summary>
         public ushort HeatStatusFeedback
         {
-            // Index 62 is read as the heat status, Dravilia_HeatStatusLoopback in the enum as
-            // listed.
+            // The heat status is read from the Dravilia_HeatStatusLoopback item.
             get
             {
                 // MinValue is the fallback when too few values exist, so the result clamps to the
                 // Int16 minimum.
                 float tgt = float.MinValue;
-                if (_values != null && _values.Length > 62)
+                if (_values != null && _values.Length > (int)Items.Dravilia_HeatStatusLoopback)
                 {
-                    tgt = _values[62];
+                    tgt = _values[(int)Items.Dravilia_HeatStatusLoopback];
                 }
 
-                if (tgt > (float)Int16.MaxValue)
+                if (tgt > Int16.MaxValue)
                 {
                     return (ushort)Int16.MaxValue;
                 }
-                else if (tgt < (float)Int16.MinValue)
+                else if (tgt < Int16.MinValue)
                 {
                     // Int16.MinValue becomes 0x8000, which is the two's complement pattern of
                     // -32768 in a register.
@@ -214,11 +212,11 @@ namespace VelleTix.Dravilia.Modbus
                         tgt /= Convert.ToSingle(scales[i]);
                     }
                 }
-                if (tgt > (float)Int16.MaxValue)
+                if (tgt > Int16.MaxValue)
                 {
                     ret.Add((ushort)Int16.MaxValue);
                 }
-                else if (tgt < (float)Int16.MinValue)
+                else if (tgt < Int16.MinValue)
                 {
                     ret.Add(unchecked((ushort)Int16.MinValue));
                 }
