@@ -31,7 +31,7 @@ namespace Dravilia.Network
                 var available = Math.Max(RawBytes.Length - CDataInd, 0);
                 // Clamped to the bytes actually held, so a short or inconsistent buffer gives a
                 // shorter payload rather than throwing.
-                var dataLength = length < 4 ? 0 : (int) Math.Min(length - (4), (uint) available); // Length Division
+                var dataLength = length < 4 ? 0 : (int) Math.Min(length - 4, (uint) available);
                 byte[] data = new byte[dataLength];
                 Array.Copy(RawBytes, CDataInd, data, 0, data.Length);
                 return data;

@@ -34,14 +34,14 @@ namespace CommonUtilities.Misc
                     catch (InvalidOperationException) { }
                 }
 
-                using (EventLog EventLogObject = new EventLog())
+                using (EventLog eventLog = new EventLog())
                 {
-                    EventLogObject.Source = strMyApp;
+                    eventLog.Source = strMyApp;
                     try
                     {
                         // Event id and category are always 0. rawData may be null, as the overload
                         // below passes.
-                        EventLogObject.WriteEntry(strEvent, type, 0, (short)0, rawData);
+                        eventLog.WriteEntry(strEvent, type, 0, 0, rawData);
                     }
                     catch (ArgumentException) { }
                     catch (InvalidOperationException) { }
@@ -72,9 +72,7 @@ namespace CommonUtilities.Misc
             // The executing assembly is the one holding this code, not the caller's. Every entry
             // from this overload logs under this library's full name, including version, culture
             // and key token.
-            Assembly a = Assembly.GetExecutingAssembly();
-            string assemblyaName = a.FullName;            
-            WriteEventToWindowsLog(assemblyaName, strEvent, type);
+            WriteEventToWindowsLog(Assembly.GetExecutingAssembly().FullName, strEvent, type);
         }
 
         /// <summary>

@@ -280,7 +280,7 @@ namespace CommonUtilities.Misc
                 {
                     // Removes the overflow plus 20% of capacity, at most all held items. Example:
                     // capacity 10, 6 held, 5 added: 1 + 2 = 3 removed, leaving 3 + 5 = 8.
-                    int n = Convert.ToInt32(_items.Count + items.Count - _capacity);
+                    int n = _items.Count + items.Count - _capacity;
                     n += Convert.ToInt32(_capacity * 0.2);
                     n = Math.Min(n, _items.Count);
                     _items.RemoveRange(0, n);

@@ -141,19 +141,16 @@ namespace SYNOLIO.Utilities {
 				size = _origYValues.Length;
 			}
 
-			double[] xVal = _origXValues;
-			double[] yVal = _origYValues;
-
 			// Sorts X and reorders Y with it in the caller's arrays, over the first size elements
 			// only.
-			Array.Sort(xVal, yVal, 0, size);
+			Array.Sort(_origXValues, _origYValues, 0, size);
 
 			_xValues = new double[size];
 			_yValues = new double[size];
 
 			for (i = 0; i < size; i++) {
-				_xValues[i] = xVal[i];
-				_yValues[i] = yVal[i];
+				_xValues[i] = _origXValues[i];
+				_yValues[i] = _origYValues[i];
 			}
 		}
 
@@ -196,7 +193,6 @@ namespace SYNOLIO.Utilities {
 			int size = _xValues.Length;
 			if (_yValues.Length < _xValues.Length)
 				size = _yValues.Length;
-			double[] yEst = new double[size];
 
 			int i; for (i = 0; i < size; i++) {
 				x1 += _xValues[i];
