@@ -213,7 +213,7 @@ namespace VelleTix.Dravilia.Modbus
             {
                 // The length is in 4-byte words; the path takes the first one, so item i+1 is read
                 // only when word i+1 exists.
-                int lenght = ((int)mStream.Length) / sizeof(Single);
+                int length = ((int)mStream.Length) / sizeof(Single);
                 using (BinaryReader bin = new BinaryReader(mStream))
                 {
                     Debug.WriteLine("-------------");
@@ -225,7 +225,7 @@ namespace VelleTix.Dravilia.Modbus
 
                     for (int i = 0; i < (MessageStructure.NumberOfItems - 1); i++)
                     {
-                        if (lenght > i + 1)
+                        if (length > i + 1)
                         {
                             Debug.WriteLine("");
                             Debug.Write(String.Format("{0}", (MessageStructure.Items)(i + 1)));
